@@ -1,0 +1,32 @@
+using UnityEngine;
+
+public class EffectScriptSample : NcEffectBehaviour 
+{
+
+	void Awake () 
+	{
+	}
+	
+	void Start () 
+	{
+	
+	}
+
+	void Update () 
+	{
+	
+	}
+
+	void FixedUpdate ()
+	{
+	}
+
+	public void LateUpdate ()
+	{
+
+	}
+
+	void OnDrawGizmos() 
+	{
+	}
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+public class NcDontActive : NcEffectBehaviour
+{
+	void Awake ()
+	{
+		Destroy(gameObject);
+	}
+	
+	void OnEnable()
+	{
+	}
+}
