@@ -38,14 +38,14 @@ namespace Resource
                 {
                     return;
                 }
-                if (!jsonUpdata.Contains("data"))
+                if (!((IDictionary)jsonUpdata).Contains("data"))
                 {
                     return;
                 }
 
                 JsonData Data = jsonUpdata["data"];
 
-                if (Data.Contains("PluginErrorUpload"))
+                if (((IDictionary)Data).Contains("PluginErrorUpload"))
                 {
                     string sPluginErrorUpload = (string)Data["PluginErrorUpload"];
                     if (sPluginErrorUpload == "true")

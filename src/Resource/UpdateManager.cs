@@ -17,6 +17,19 @@ namespace Resource
         None,
         Uncompress,
         Updating,
+        Connecting,
+        Start,
+        UpdateEnd,
+        End,
+        LoadDll,
+        LoadDll2,
+        LoadDll3,
+        LoadDll4,
+        MainCSAwake,
+        InitShader,
+        WrapRegister,
+        LuaStartMain,
+        LuaRequireFirst,
     }
 
     public class UpdateManager : MonoBehaviour

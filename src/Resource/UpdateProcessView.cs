@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using PluginSDK;
 using UnityEngine;
-using PluginSDK.MVTargetLetters;
-using Debugger;
 using LitJson;
 
 namespace Resource
