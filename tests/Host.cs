@@ -26,7 +26,7 @@ public sealed class Host : IDisposable
         Copy(Path.Combine(Root, "src", "StreamingAssets"), Path.Combine(Dir, "StreamingAssets"));
         Application.dataPath = Path.Combine(Root, "src");
         Application.streamingAssetsPath = Path.Combine(Dir, "StreamingAssets");
-        Application.persistentDataPath = Path.Combine(Dir, "persistent");
+        Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(Dir, "persistent")).FullName;
         Edit("initurl.txt", "http://127.0.0.1:8765/", Server.Url);
         Console.SetOut(log);
         Restart(platform);
@@ -55,7 +55,15 @@ public sealed class Host : IDisposable
         return new GameObject("ApplicationStart").AddComponent<ApplicationStart>();
     }
 
-    public bool Logged(string text) { return log.ToString().Contains(text); }
+    public bool Logged(string text) { return Count(text) > 0; }
+
+    public int Count(string text)
+    {
+        string all = log.ToString();
+        int count = 0;
+        for (int i = all.IndexOf(text); i >= 0; i = all.IndexOf(text, i + 1)) count++;
+        return count;
+    }
 
     public bool Run(Func<bool> done, double seconds = 20)
     {

@@ -116,4 +116,56 @@ public class LaunchTests
             Assert.True(host.Server.Got("GET /Window/version.assetbundle"));
         }
     }
+
+    [Fact]
+    public void DifferentServerVersionTypeDownloadsAtTheSameAssetVersion()
+    {
+        using (Host host = new Host())
+        {
+            host.Server.Set("/Window/version.assetbundle", "apkVersion:1:type:1\nassetVersion:100\n");
+            host.Launch();
+            host.Assert(host.RunUntilLogged("MainApp started"), "launch");
+            Assert.True(host.Logged("=======asset type not same======="));
+            Assert.True(File.Exists(host.Persistent("Data/GameData.assetbundle")));
+            Assert.Equal(1, PlayerPrefs.GetInt("_ServerVersionType_"));
+        }
+    }
+
+    [Fact]
+    public void NewerBundledApkDeletesOldDownloadsBeforeComparing()
+    {
+        using (Host host = new Host())
+        {
+            Directory.CreateDirectory(host.Persistent("Old"));
+            File.WriteAllText(host.Persistent("Old/Stale.assetbundle"), "old");
+            File.WriteAllText(host.Persistent("version.assetbundle"), "apkVersion:0\nassetVersion:900\n");
+            PlayerPrefs.SetInt("ApkCodeVersion", AppUpdateManager.intApkCodeVersion);
+            PlayerPrefs.SetInt("AssetListUpdateSucFlag", 1);
+            host.Launch();
+            host.Assert(host.RunUntilLogged("MainApp started"), "launch");
+            Assert.True(host.Logged("---Delect All Local File"));
+            Assert.False(File.Exists(host.Persistent("Old/Stale.assetbundle")));
+            Assert.True(File.Exists(host.Persistent("Data/GameData.assetbundle")));
+            Assert.Equal("1.0.0 build:101", UpdateManager.Instance.GetCurrentVersion());
+        }
+    }
+
+    [Fact]
+    public void ApkCodeVersionRaiseForgetsListFlagsAndKeepsExtraFiles()
+    {
+        using (Host host = new Host())
+        {
+            PlayerPrefs.SetInt("AssetListUpdateSucFlag", 1);
+            PlayerPrefs.SetString("AssetListType", "2");
+            PlayerPrefs.SetString("AssetListExtraArr", "UIAtla/AtlasCommonB1.assetbundle:4e2c773611d98cc9095d57945d243ffa:71:2|Data/GameData.assetbundle:6f:14:2:1:7");
+            host.Launch();
+            host.Assert(host.RunUntilLogged("MainApp started"), "launch");
+            Assert.Equal(1, PlayerPrefs.GetInt("ApkCodeVersion"));
+            Assert.Equal("Data/GameData.assetbundle:6f439de5507c112790cdb1a75fe03447:14:2:0:4", PlayerPrefs.GetString("Data/GameData.assetbundle__fileInfo__"));
+            Assert.Equal("1|2", PlayerPrefs.GetString("AssetListType"));
+            Assert.False(host.Server.Got("GET /Window/UIAtla/AtlasCommonB1"));
+            Assert.True(host.Server.Got("GET /Window/UIAtla/AtlasMainMenuB"));
+            Assert.True(host.Server.Got("GET /Window/Data/GameData"));
+        }
+    }
 }
