@@ -40,7 +40,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
         public static void UnloadAsset(Object assetToUnload) { }
-        public static void UnloadUnusedAssets() { GC.Collect(); }
+        public static void UnloadUnusedAssets() { }
     }
 
     public class AssetBundle : Object

@@ -16,9 +16,7 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original)
         {
-            GameObject go = original as GameObject;
-            if ((object)go == null) return (Object)original.MemberwiseClone();
-            GameObject copy = go.Clone();
+            GameObject copy = ((GameObject)original).Clone();
             copy.Place();
             if (copy.activeInHierarchy) PlayerLoop.Activation(copy, true, true);
             return copy;
