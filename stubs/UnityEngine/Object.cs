@@ -162,9 +162,8 @@ namespace UnityEngine
             foreach (Transform child in _transform.children.ToArray()) child.gameObject.DestroyNow();
             bool wasActive = activeInHierarchy;
             foreach (Component c in components.ToArray()) c.Release(wasActive);
-            _transform.parent = null;
-            PlayerLoop.roots.Remove(this);
             destroyed = true;
+            _transform.parent = null;
         }
     }
 
