@@ -4,8 +4,11 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using LitJson;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -139,7 +142,7 @@ public sealed class Host : IDisposable
 }
 
 // The test's platform server and CDN on 127.0.0.1: the stand-in server's www/ files, the init
-// answer (null answers 404), and a record of the requests and posted forms.
+// answer (null answers 404; with a posted key, its data DES-encrypted with it), and a record of the requests and posted forms.
 public sealed class Server : IDisposable
 {
     readonly HttpListener listener = new HttpListener();
@@ -181,11 +184,24 @@ public sealed class Server : IDisposable
             lock (Requests) Requests.Add(context.Request.HttpMethod + " " + path + " " + WebUtility.UrlDecode(body));
             byte[] reply;
             if (context.Request.HttpMethod != "POST") Files.TryGetValue(path, out reply);
-            else reply = path.EndsWith("log_error.php") ? new byte[] { 0x6f, 0x6b } : Init == null ? null : Encoding.UTF8.GetBytes(Init);
+            else reply = path.EndsWith("log_error.php") ? new byte[] { 0x6f, 0x6b } : Init == null ? null : Encoding.UTF8.GetBytes(Answer(body));
             context.Response.StatusCode = reply == null ? 404 : 200;
             if (reply != null) context.Response.OutputStream.Write(reply, 0, reply.Length);
             context.Response.Close();
         }
+    }
+
+    // As the platform server answers a posted key: data as base64 of DES-CBC with the key as key and IV.
+    string Answer(string body)
+    {
+        Match key = Regex.Match(body, "&key=([a-z]{8})");
+        if (!key.Success) return Init;
+        JsonData answer = JsonMapper.ToObject(Init);
+        DES des = DES.Create();
+        des.Key = des.IV = Encoding.ASCII.GetBytes(key.Groups[1].Value);
+        byte[] data = Encoding.UTF8.GetBytes(answer["data"].ToJson());
+        answer["data"] = Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
+        return answer.ToJson();
     }
 
     public void Dispose() { listener.Close(); }

@@ -50,6 +50,20 @@ public class LaunchTests
     }
 
     [Fact]
+    public void IPhoneLaunchReadsItsOwnFolderAndDecodesTheEncryptedInitData()
+    {
+        using (Host host = new Host(RuntimePlatform.IPhonePlayer))
+        {
+            host.Launch();
+            host.Assert(host.RunUntilLogged("MainApp started"), "launch");
+            Assert.True(host.Server.Got("&system=IPhonePlayer&key="));
+            Assert.True(host.Logged("-----decode http post json-----: {\"code\":\"200\",\"data\":{\"CDN\":\"" + host.Server.Url + "Window/\""));
+            Assert.True(host.Logged("---streamingVersionPath---: file://" + host.Streaming("IOS/version.assetbundle")));
+            Assert.True(File.Exists(host.Persistent("Data/GameData.assetbundle")));
+        }
+    }
+
+    [Fact]
     public void Wp8GameStartLoadsCodeBundleAndAddsItsMain()
     {
         using (Host host = new Host())

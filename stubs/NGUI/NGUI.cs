@@ -1,5 +1,5 @@
 // Stand-in for the NGUI library: the widgets, root, camera, event listener and tools the client calls.
-// A label logs its text when it changes and when it is hidden: that is the screen's stand-in.
+// A label logs its text when it changes, when it is shown again and when it is hidden: that is the screen's stand-in.
 using UnityEngine;
 
 public class UIWidget : MonoBehaviour
@@ -29,6 +29,11 @@ public class UILabel : UIWidget
 			mText = value;
 			Debug.Log(string.Format("[UILabel {0}] {1}", gameObject.name, value));
 		}
+	}
+
+	void OnEnable()
+	{
+		if (mText.Length > 0) Debug.Log(string.Format("[UILabel {0}] {1}", gameObject.name, mText));
 	}
 
 	void OnDisable()

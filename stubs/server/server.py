@@ -3,10 +3,14 @@
 
 Serves the files under www/ for any host, so it also answers as the HTTP proxy that the start
 command sets; answers the platform's init POST with www/init.json ("{host}" becomes the host the
-request was sent to, so the CDN points back here); appends error-log POSTs to error.log and prints
+request was sent to, so the CDN points back here; when the POST has a "key", "data" is sent as
+DesEncrypt.Encode makes it: DES-CBC, key and IV the key's ASCII bytes, PKCS7, base64, with the
+cryptography package); appends error-log POSTs to error.log and prints
 them. Usage: server.py [PORT] (default 8765).
 """
+import base64
 import http.server
+import json
 import os
 import sys
 import urllib.parse
@@ -14,6 +18,17 @@ import urllib.parse
 HERE = os.path.dirname(os.path.abspath(__file__))
 WWW = os.path.join(HERE, "www")
 ERROR_LOG = os.path.join(HERE, "error.log")
+
+
+def des_encode(text, key):
+    from cryptography.hazmat.decrepit.ciphers.algorithms import TripleDES
+    from cryptography.hazmat.primitives import padding
+    from cryptography.hazmat.primitives.ciphers import Cipher, modes
+    padder = padding.PKCS7(64).padder()
+    data = padder.update(text.encode("utf-8")) + padder.finalize()
+    # TripleDES with the same 8 bytes three times is single DES.
+    encryptor = Cipher(TripleDES(key * 3), modes.CBC(key)).encryptor()
+    return base64.b64encode(encryptor.update(data) + encryptor.finalize()).decode("ascii")
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -46,6 +61,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
         print("init request: " + " ".join("%s=%s" % (k, v[0]) for k, v in form.items()), flush=True)
         with open(os.path.join(WWW, "init.json"), encoding="utf-8") as f:
             init = f.read().replace("{host}", self.headers.get("Host", "127.0.0.1"))
+        if "key" in form:
+            answer = json.loads(init)
+            answer["data"] = des_encode(json.dumps(answer["data"]), form["key"][0].encode("ascii"))
+            init = json.dumps(answer)
         self.reply(200, init.encode("utf-8"))
 
 
