@@ -195,6 +195,8 @@ public class ApplicationStart : MonoBehaviour
                 yield return new WaitForSeconds(0.1f);
 
                 Assembly assembly = Assembly.Load(asset.bytes);
+                ab.Unload(true);
+                www.Dispose();
                 if (m_state != null)
                     m_state.m_updateState = Resource.UpdateState.LoadDll3;
                 yield return new WaitForSeconds(0.1f);
@@ -206,7 +208,7 @@ public class ApplicationStart : MonoBehaviour
 
                 this.gameObject.AddComponent(mainScript);
                 if (m_state != null)
-                    m_state.m_updateState = Resource.UpdateState.LoadDll3;
+                    m_state.m_updateState = Resource.UpdateState.MainCSAwake;
                 yield return new WaitForSeconds(0.1f);
                 Debugger.Log("-----load local code finish-----");
             }

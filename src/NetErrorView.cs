@@ -191,6 +191,7 @@ public class NetErrorView
 			
 			UnityEngine.Object.DestroyImmediate(_go);
 			_go = null;
+			widgetState = 0;
 			
 			Resources.UnloadUnusedAssets ();
 			GC.Collect ();

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text;
 using PluginSDK;
 using Resource;
@@ -197,6 +198,14 @@ public class HelperTests
     {
         using (Host host = new Host())
         {
+            // Two bundles are packed in one merged file, as moveABList records it.
+            string data = Directory.CreateDirectory(Path.Combine(host.Dir, "data", "Resources")).Parent.FullName;
+            foreach (string file in Directory.GetFiles(Path.Combine(Host.Root, "src/Resources"))) File.Copy(file, Path.Combine(data, "Resources", Path.GetFileName(file)));
+            byte[] font = File.ReadAllBytes(host.Streaming("Window/Font/FontSimhei.assetbundle"));
+            byte[] atlas = File.ReadAllBytes(host.Streaming("Window/UIAtla/AtlasCommonB1.assetbundle"));
+            File.WriteAllBytes(host.Streaming("Window/merged.bin"), new byte[] { 1, 2 }.Concat(font).Concat(atlas).ToArray());
+            File.WriteAllText(Path.Combine(data, "Resources", "moveABList.txt"), string.Format("1;Font/FontSimhei.assetbundle;merged.bin;2;{0}\n1;UIAtla/AtlasCommonB1.assetbundle;merged.bin;{0};{1}\n", 2 + font.Length, 2 + font.Length + atlas.Length));
+            Application.dataPath = data;
             ResourcePath.Init();
             File.WriteAllText(host.Persistent("stale.assetbundle"), "old");
             Unpacker unpacker = new GameObject("unpacker").AddComponent<Unpacker>();

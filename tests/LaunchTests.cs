@@ -81,7 +81,7 @@ public class LaunchTests
             Assert.True(host.Logged("Dalmedex.NX.Main started"));
             Assert.Equal(bundle, File.ReadAllBytes(host.Persistent("Code/Assembly-CSharp.assetbundle")));
             Assert.False(host.Logged("MainApp started"));
-            Assert.Equal(UpdateState.LoadDll3, UpdateProcessView.GetUpdateState().m_updateState);
+            Assert.Equal(UpdateState.MainCSAwake, UpdateProcessView.GetUpdateState().m_updateState);
         }
     }
 

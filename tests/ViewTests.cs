@@ -150,6 +150,8 @@ public class ViewTests
 
             NetErrorView.Instance.Destroy();
             Assert.True(panel == null);
+            NetErrorView.Instance.ShowNetErrorView("다시 실패", answers.Add);
+            Assert.True(host.Dialog("다시 실패").activeSelf);
         }
     }
 }

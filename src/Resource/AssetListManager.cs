@@ -114,6 +114,7 @@ namespace Resource
 							catch (System.Exception err)
 							{
 								Debugger.LogError(err.ToString());
+								m_assetListUpdateType = null;
 								return null;
 							}
 						}

@@ -548,7 +548,7 @@ namespace Resource
         {
             int hotfix = assetVersion / 100000 %10;
             int resType = assetVersion / 10000 % 10;
-            int minor = assetVersion - hotfix * 100000 - resType * 10000;
+            int minor = assetVersion % 10000;
             string result = string.Format("{0}.{1}.{2} build:{3}", apkVersion, hotfix, resType, minor);
            
             return result;

@@ -302,7 +302,7 @@ namespace Resource
 
                     localVersionInfo.apkVersion = streamingVersionInfo.apkVersion;
 
-                    PlayerPrefs.SetInt(LocalVersionType, type);
+                    PlayerPrefs.SetInt(LocalVersionType, streamtype);
                 }
             }
             else
@@ -906,6 +906,10 @@ namespace Resource
                 
                 UpdateProcessView._instance.GotInitJsonData(curData);
             }   
+            else
+            {
+                NetErrorView.Instance.ShowNetErrorView("서버 데이터 요청 실패", this.OnNetSelect, "다시 연결", "게임 종료");
+            }
         }
         /// <summary>
         /// 如果local存在就读取local下的bundle，否则去streaming读取相应的bundle
@@ -986,9 +990,11 @@ namespace Resource
         /// <param name="mFileVo"></param>
         /// <param name="callback"></param>
         /// <param name="isUnloadBundle"></param>
+        /// <param name="isWriteFile"></param>
+        /// <param name="isCreateBundle"></param>
         /// <returns></returns>
         private IEnumerator LoadFromMergeFile(string url, AssetBundleFileInfo fileInfo, MergeFileVo mFileVo, Action<AssetBundleFileInfo> callback = null,
-            bool isUnloadBundle = true)
+            bool isUnloadBundle = true, bool isWriteFile = false, bool isCreateBundle = true)
         {
             //get file path
             string filePath;
@@ -1027,14 +1033,22 @@ namespace Resource
             bs.Read(downBytes, 0, downBytes.Length);
             bs.Close();
             
-            AssetBundleCreateRequest asyncReq = AssetBundle.CreateFromMemory(downBytes);
-            yield return asyncReq;
-            fileInfo.bundle = asyncReq.assetBundle;
-            if (fileInfo.IsCreateFile)
+            if (isWriteFile)
             {
-                fileInfo.bytes = downBytes;
+                CreateFile(ResourcePath.GetDecompressPath(fileInfo.path), downBytes);
             }
-            fileInfo.obj = fileInfo.bundle.mainAsset;
+
+            if (isCreateBundle)
+            {
+                AssetBundleCreateRequest asyncReq = AssetBundle.CreateFromMemory(downBytes);
+                yield return asyncReq;
+                fileInfo.bundle = asyncReq.assetBundle;
+                if (fileInfo.IsCreateFile)
+                {
+                    fileInfo.bytes = downBytes;
+                }
+                fileInfo.obj = fileInfo.bundle.mainAsset;
+            }
 
             if (callback != null)
             {
@@ -1068,7 +1082,7 @@ namespace Resource
                 if (info != null)
                 {
                     string newPath = url.Replace(mPath, info.path);
-                    yield return StartCoroutine(LoadFromMergeFile(newPath, fileInfo, info, callback, isUnloadBundle));
+                    yield return StartCoroutine(LoadFromMergeFile(newPath, fileInfo, info, callback, isUnloadBundle, isWriteFile, isCreateBundle));
                     yield break;
                 }
             }
@@ -1570,6 +1584,8 @@ namespace Resource
             {
                 callback(www.texture);
             }
+
+            www.Dispose();
         }
 
         public bool isPad()

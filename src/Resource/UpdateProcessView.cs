@@ -484,7 +484,7 @@ namespace Resource
         {
             this.gameObject.SetActive(true);
         }
-        void Destroy()
+        void OnDestroy()
         {
             SetRecordPoint(m_strUpdateResources, 100);
             m_texBg.mainTexture = null;
