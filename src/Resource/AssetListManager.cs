@@ -139,7 +139,7 @@ namespace Resource
 			if (!isAssetListUpdateSuc && null == AssetListUpdateType && null != _localFilesDic)
 			{
 				Debugger.Log(string.Format("===StartSetAssetListType Success==="));
-				List<int> m_dontUpdateType = new List<int>();
+				List<int> dontUpdateType = new List<int>();
 				m_assetListUpdateType = new List<int>();
 				Dictionary<string, UpdateFileInfo>.Enumerator localFilesEnu = _localFilesDic.GetEnumerator();
 				while (localFilesEnu.MoveNext())
@@ -148,7 +148,7 @@ namespace Resource
 					if (!m_assetListUpdateType.Contains(file.type))
 					{
 						string assetName = file.name.Replace(".assetbundle", string.Empty);
-						string decompressLocalPath = ResourcePath.GetStreamPath(assetName);
+						string streamingAssetPath = ResourcePath.GetStreamPath(assetName);
 						bool isdownload = true;
 						for (int i = 0; i < m_specialAssetList.Length; i++)
 						{
@@ -157,7 +157,7 @@ namespace Resource
 								isdownload = false;//要么直接下载, 要么删除assetlist整个重新下载
 							}
 						}
-						if (m_dontUpdateType.Contains(file.type))
+						if (dontUpdateType.Contains(file.type))
 						{
 							isdownload = false;
 						}
@@ -166,7 +166,7 @@ namespace Resource
 							continue;
 
 						AssetBundleFileInfo localAssetFile = new AssetBundleFileInfo(assetName, true, false);
-						yield return StartCoroutine(Download(decompressLocalPath, localAssetFile, null, false, true, false));
+						yield return StartCoroutine(Download(streamingAssetPath, localAssetFile, null, false, true, false));
 						
 						if (null != localAssetFile.bundle)
 						{
@@ -176,7 +176,7 @@ namespace Resource
 						}
 						else
 						{
-							m_dontUpdateType.Add(file.type);
+							dontUpdateType.Add(file.type);
 						}
 					}
 				}

@@ -453,11 +453,11 @@ namespace Resource
                     break;
                 }
 
-                List<UpdateFileInfo> newdonwList = new List<UpdateFileInfo>();
-                newdonwList.AddRange(downloadTimeOutList);
+                List<UpdateFileInfo> newDownloadList = new List<UpdateFileInfo>();
+                newDownloadList.AddRange(downloadTimeOutList);
                 yield return new WaitForSeconds(0.1f);
                 downloadTimeOutList.Clear();
-                yield return StartCoroutine(ThreadDownload(newdonwList, downloadTimeOutList));
+                yield return StartCoroutine(ThreadDownload(newDownloadList, downloadTimeOutList));
             }
         }
 
@@ -965,7 +965,7 @@ namespace Resource
         }
 
 
-        private static bool isDispose(WWW www)
+        private static bool isNotDisposed(WWW www)
         {
             bool result;
             
@@ -1093,7 +1093,7 @@ namespace Resource
             
             yield return www;
             
-            if (!isDispose(www))
+            if (!isNotDisposed(www))
             {
                 Debugger.LogError(string.Format("===Path is Dispose url:{0}", url));
                 
