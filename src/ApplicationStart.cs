@@ -21,7 +21,7 @@ public class ApplicationStart : MonoBehaviour
         {
             Debugger.Log("------first enter game-----");
             Resource.UpdateManager.isFirstEnterGame = true;
-            PlayerPrefs.SetInt(FirstEnterGameKey, (int)1);
+            PlayerPrefs.SetInt(FirstEnterGameKey, 1);
         }
 
         Screen.fullScreen = true;
@@ -227,12 +227,10 @@ public class ApplicationStart : MonoBehaviour
         {
             if (info is DirectoryInfo) //如果是文件夹，递归调用方法，获得子目录文件
             {
-                DirectoryInfo subDir = info as DirectoryInfo;
                 filelist.AddRange(GetAllFiles(info as DirectoryInfo));
             }
             else //如果是文件，直接添加文件路径
             {
-                FileInfo fileInfo = info as FileInfo;
                 filelist.Add(info.FullName);
             }
         }

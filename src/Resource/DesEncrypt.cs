@@ -53,7 +53,6 @@ namespace Resource
 			}
 
 			
-			StringBuilder ret = new StringBuilder();
 			using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
 			{
 				byte[] key = Encoding.ASCII.GetBytes(_DESKey);

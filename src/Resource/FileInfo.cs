@@ -493,9 +493,8 @@ namespace Resource
         }
         private static string GetMD532(string str1)
         {
-            string cl = str1;
             MD5 md5 = MD5.Create();
-            byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(cl));
+            byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(str1));
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < hash.Length; i++)
             {

@@ -814,9 +814,7 @@ namespace Resource
                 
                 decodeJson["data"] = JsonMapper.ToObject(json);
                 
-                string strJson = JsonMapper.ToJson(decodeJson);
-                
-                str = strJson;
+                str = JsonMapper.ToJson(decodeJson);
 
                 Debugger.Log(string.Format("-----decode http post json-----: {0}", str));
             }
@@ -975,7 +973,7 @@ namespace Resource
                 
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result = false;
             }
